@@ -7,19 +7,19 @@ namespace IntegrationAPI.Model
     /// <summary>
     /// FileInfo "Entity" object
     /// </summary>
-    class FileEntity: TableEntity
+    class FileEntityBlobData: TableEntity
     {
         /// <summary>
         /// Max Azure Blob size is 64KB
         /// </summary>
         const int lengthLimit = 63999;
 
-        public FileEntity()
+        public FileEntityBlobData()
         {
 
         } //FileEntity
 
-        public FileEntity(string PartitionKey, string RowKey)
+        public FileEntityBlobData(string PartitionKey, string RowKey)
         {
             this.PartitionKey = PartitionKey;
             this.RowKey = RowKey;
@@ -45,7 +45,7 @@ namespace IntegrationAPI.Model
             if (!string.IsNullOrEmpty(file.Data)) { this.Data = file.Data; }
         } //FromIntegrationFile
 
-        public FileEntity(IntegrationFile file, IntegrationBucket bucket)
+        public FileEntityBlobData(IntegrationFile file, IntegrationBucket bucket)
         {
             //FileInfo Elements
             this.PartitionKey = bucket.Id.ToString();
@@ -57,7 +57,7 @@ namespace IntegrationAPI.Model
         /// FileEntity is created from FileInfo, with RowKey from FileInfo.Id, 
         /// and PartitionKey from FileInfo.BucketID.
         /// </summary>
-        public FileEntity(IntegrationFile file)
+        public FileEntityBlobData(IntegrationFile file)
         {
             this.PartitionKey = file.BucketID.ToString();
             this.RowKey = file.Id.ToString();
