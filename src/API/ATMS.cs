@@ -18,7 +18,7 @@ namespace IntegrationAPI.API
             Logger.LogInfo($"Creating ATMS Instance with Agency Id = {AgencyID} and Callback = {(aCallback!=null ? aCallback.Method.Name : " not assigned.")}");
             clientId = AgencyID;
             this.subscriptionId = subscriptionId == null ? AgencyID : subscriptionId;
-            serviceBusActions = new ServiceBusActions(subscriptionId, aCallback, false);
+            serviceBusActions = new ServiceBusActions(this.subscriptionId, aCallback, false);
             Logger.LogInfo($"Created ServiveBusActions object within ATMS instance with {subscriptionId}. Agency Id = {AgencyID}.");
             if (aCallback != null)
             {

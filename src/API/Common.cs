@@ -175,7 +175,7 @@ namespace IntegrationAPI.API
             {
                 DateTime utcTime = DateTime.UtcNow;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var request = (HttpWebRequest)WebRequest.Create("https://nist.time.gov/actualtime.cgi");
+                var request = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["NistUrl"] ?? "https://nist.time.gov/actualtime.cgi");
                 request.Method = "GET";
                 request.Timeout = 4000;
                 request.Accept = "text/html, application/xhtml+xml, */*";
@@ -315,7 +315,7 @@ namespace IntegrationAPI.API
             file.BucketID = bucketId;
             //Now that the FileEntity is loaded and has the proper BucketID, we can get the actual data part of the file
             //with another call to the table storage service.
-            GetFileData(file);
+            file = GetFileData(file);
             //Returns the FileInfo (id, name, type, created by, etc..) from the file.
             return new Model.FileInfo(file);
         }

@@ -70,7 +70,7 @@ namespace IntegrationAPI.Actions
 
         private async Task<bool> SendEmail(string toEmail)
         {
-            var clientApi = new SendGridClient(Api);
+            var clientApi = new SendGridClient(Api, System.Configuration.ConfigurationManager.AppSettings["SendGridHost"]);
             var from = new EmailAddress(FromEmail, User);
             var subject = EmailSubject;
             var to = new EmailAddress(toEmail, User);
