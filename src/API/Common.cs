@@ -193,6 +193,7 @@ namespace IntegrationAPI.API
                 {
                     Logger.LogError("Error in Getting UTC from NIST server. response status Code not HttpStatusCode.OK");
                 }
+                response.Close();
                 result = utcTime;
             }
             catch (Exception e)
