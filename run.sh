@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 [ -x stubs/node_modules/.bin/azurite-table ] || (cd stubs && npm ci --no-audit --no-fund)
 dotnet build stubs/CloudStandIn -nologo -v q -clp:ErrorsOnly
 case "${1:-}" in
-  test) dotnet build tests -nologo -v q -clp:ErrorsOnly; run=(dotnet test tests --no-build) ;;
+  test) dotnet build tests -nologo -v q -clp:ErrorsOnly; run=(dotnet test tests --no-build "${@:2}") ;;
   example) dotnet build example -nologo -v q -clp:ErrorsOnly; run=(mono example/bin/Debug/net48/Example.exe) ;;
   *) echo "usage: ./run.sh test|example" >&2; exit 2 ;;
 esac
