@@ -11,7 +11,7 @@ namespace IntegrationAPI
     /// </summary>
     public sealed class SecureParamsSingleton
     {
-        private static readonly Lazy<SecureParamsSingleton> instance = new Lazy<SecureParamsSingleton>(() => new SecureParamsSingleton());
+        private static readonly Lazy<SecureParamsSingleton> instance = new Lazy<SecureParamsSingleton>(() => new SecureParamsSingleton(), System.Threading.LazyThreadSafetyMode.PublicationOnly);
 
         public static SecureParamsSingleton Instance
         {

@@ -301,7 +301,7 @@ namespace IntegrationAPI
                     throw new Exception("Error in generating unique identifier for the Timing Data");
                 }
 
-                if (fileEntity.Data.Length == 0)
+                if (string.IsNullOrEmpty(fileEntity.Data))
                 {
                     throw new Exception("Timing Data missing in upload.");
                 }
@@ -327,7 +327,7 @@ namespace IntegrationAPI
                     throw new Exception("No bucket information provided for the Timing Data to be uploaded to.");
                 }
 
-                if (file.Data.Length == 0)
+                if (string.IsNullOrEmpty(file.Data))
                 {
                     throw new Exception("Timing Data missing in upload.");
                 }

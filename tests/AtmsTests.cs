@@ -97,6 +97,8 @@ namespace IntegrationAPI.Tests
             Assert.Equal(bucket.Id, stored.BucketID);
             Exception refused = Assert.Throws<Exception>(() => atms.UploadFile(new FileInfo(), "<plan/>", Guid.NewGuid()));
             Assert.Equal("Bucket does not exist.", refused.Message);
+            Exception empty = Assert.Throws<Exception>(() => atms.UploadFile(new FileInfo(), "", bucket.Id));
+            Assert.Equal("Timing Data missing in upload.", empty.Message);
         }
 
         [Fact]

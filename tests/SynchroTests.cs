@@ -67,6 +67,8 @@ namespace IntegrationAPI.Tests
         {
             var synchro = new Synchro(message => { });
             IntegrationBucket bucket = Subscribed(synchro, "Ann");
+            Assert.True(synchro.SubscribeToBucket(bucket.Id.ToString(), "Ann_Engineer"));
+            Assert.Equal("Ann_Engineer", synchro.GetFullNameForBucketFromRegistry(bucket.Id));
             Assert.True(synchro.UnsubscribeFromBucket(bucket.Id.ToString()));
             Assert.DoesNotContain(bucket.Id, synchro.GetBuckets().Select(registered => registered.Id));
             Assert.Equal("", synchro.GetFullNameForBucketFromRegistry(bucket.Id));
@@ -81,12 +83,12 @@ namespace IntegrationAPI.Tests
             var received = new BlockingCollection<string>();
             new ATMS(owner.clientId, received.Add);
             Assert.True(synchro.SubscribeToBucket(bucket.Id.ToString(), "Ann Engineer"));
-            var file = new IntegrationFile { Active = true, Data = "<s/>" };
+            var file = new IntegrationFile { Active = true, Data = "<s/>", DataType = "json" };
             Assert.True(synchro.UploadFile(file, synchro.GetBucketByGuid(bucket.Id.ToString())));
 
             Assert.Equal("FileUploaded," + bucket.Id + "," + file.Id + "," + synchro.clientId, NotificationTests.Wait(received));
             IntegrationFile stored = owner.GetFileByGuid(file.Id.ToString());
-            Assert.Equal(new[] { synchro.clientId, "Ann Engineer", "Synchro", "<s/>" }, new[] { stored.CreatedById, stored.CreatedByName, stored.CreatedByApp, stored.Data });
+            Assert.Equal(new[] { synchro.clientId, "Ann Engineer", "Synchro", "<s/>", "json" }, new[] { stored.CreatedById, stored.CreatedByName, stored.CreatedByApp, stored.Data, stored.DataType });
             Exception refused = Assert.Throws<Exception>(() => synchro.UploadFile(new IntegrationFile { Data = "<s/>" }, new IntegrationBucket(bucket.Id.ToString()) { ATMSAgencyID = "other" }));
             Assert.Equal(Common.ExceptionMessageUploadBucketDoesntExist, refused.Message);
         }

@@ -121,7 +121,7 @@ namespace IntegrationAPI.API
                 {
                     if (item.Contains(bucketId.ToString()))
                     {
-                        string[] vals = item.Split('_');
+                        string[] vals = item.Split(new char[] { '_' }, 2);
                         return vals[1]; //Full name
                     }
                 }
@@ -170,7 +170,7 @@ namespace IntegrationAPI.API
         public bool SubscribeToBucket(String bucketGuid, String fullName)
         {
             bucketGuid = bucketGuid.Trim();
-            if (registryActions.GetBuckets().Count >= MAXIMUM_NUMBER_OF_BUCKETS - 1)
+            if (registryActions.GetBuckets().Count >= MAXIMUM_NUMBER_OF_BUCKETS)
                 throw new Exception(ExceptionMessageMaxBucketsReached);
 
             CustomContract.Requires<Exception>(fullName == null || fullName.Length <= 40, ExceptionMessageNameLengthMax);
@@ -185,6 +185,7 @@ namespace IntegrationAPI.API
                 {
                     //Hashset used to prevent duplicates
                     var setFromCurrRegistry = new HashSet<string>(currRegistryText.Split(','));
+                    setFromCurrRegistry.RemoveWhere(item => item.StartsWith(bucketGuid + "_"));
                     setFromCurrRegistry.Add(bucketGuid + "_" + fullName);
                     registryActions.RegistryGuidCSV = string.Join(",", setFromCurrRegistry.AsEnumerable());
                 }

@@ -43,6 +43,7 @@ namespace IntegrationAPI.Model
             CreatedByApp = file.CreatedByApp;
             //FileInfo.Data as a string - if already JSON it can stay out that way all the time
             if (!string.IsNullOrEmpty(file.Data)) { this.Data = file.Data; }
+            DataType = file.DataType;
         } //FromIntegrationFile
 
         public FileEntityBlobData(IntegrationFile file, IntegrationBucket bucket)
@@ -91,6 +92,7 @@ namespace IntegrationAPI.Model
             IntegrationFile ret = new IntegrationFile(Guid.Parse(RowKey));
             //FileMetaData properties
             ret.Data = "";
+            ret.DataType = DataType;
             ret.ATMSControllerID = this.ATMSControllerID;
             ret.BucketID = Guid.Parse(PartitionKey);
             ret.LastModified = LastModified;
