@@ -170,7 +170,6 @@ namespace IntegrationAPI.API
         /// <returns>DateTime - The UTC time.</returns>
         private DateTime GetUTCTimeFromNIST()
         {
-            DateTime result;
             try
             {
                 DateTime utcTime = DateTime.UtcNow;
@@ -194,14 +193,13 @@ namespace IntegrationAPI.API
                     Logger.LogError("Error in Getting UTC from NIST server. response status Code not HttpStatusCode.OK");
                 }
                 response.Close();
-                result = utcTime;
+                return utcTime;
             }
             catch (Exception e)
             {
                 Logger.LogError("Exception in Getting UTC from NIST server. Exception Message: " + e.Message + ", Inner: " + e.InnerException);
-                result = DateTime.UtcNow;
+                return DateTime.UtcNow;
             }
-            return result;
         }
 
         /// <summary>

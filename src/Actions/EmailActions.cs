@@ -72,9 +72,8 @@ namespace IntegrationAPI.Actions
         {
             var clientApi = new SendGridClient(Api, System.Configuration.ConfigurationManager.AppSettings["SendGridHost"]);
             var from = new EmailAddress(FromEmail, User);
-            var subject = EmailSubject;
             var to = new EmailAddress(toEmail, User);
-            var msg = MailHelper.CreateSingleEmail(from, to, subject, this.plainTextContent, this.htmlContent);
+            var msg = MailHelper.CreateSingleEmail(from, to, EmailSubject, this.plainTextContent, this.htmlContent);
             var response = await clientApi.SendEmailAsync(msg).ConfigureAwait(false);
             return (response.StatusCode == HttpStatusCode.Accepted);
         }

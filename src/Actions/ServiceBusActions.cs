@@ -111,14 +111,12 @@ namespace IntegrationAPI.Actions
             
             List<string> subscriptionInfoList = new List<string>();
             List<Microsoft.ServiceBus.Messaging.SubscriptionDescription> sds = namespaceManager.GetSubscriptions(topicId).ToList();
-            string subscriptionInfoUserName = "";
             
             foreach (Microsoft.ServiceBus.Messaging.SubscriptionDescription sd in sds)
             {
-                subscriptionInfoUserName = "";
+                string subscriptionInfoUserName = "";
 
-                List<string> tokenList = new List<string>();
-                tokenList = sd.Name.Split(new char[] { '_' }).ToList();
+                List<string> tokenList = sd.Name.Split(new char[] { '_' }).ToList();
                 if (tokenList.Count > 1)
                 {
                     tokenList.RemoveAt(0);
@@ -344,13 +342,10 @@ namespace IntegrationAPI.Actions
 
         public List<IntegrationBucket> GetBuckets()
         {
-            List<IntegrationBucket> bucketList = new List<IntegrationBucket>();
-
-            List<string> registryList; List<string> bucketKeys;
+            List<string> registryList;
             try
             {
-                string registryString = "";
-                registryString = (string)registryKey.GetValue(REGISTRY_KEY_SYNCHRO_BUCKETS, "");
+                string registryString = (string)registryKey.GetValue(REGISTRY_KEY_SYNCHRO_BUCKETS, "");
 
                 if (registryString.Length > 0)
                 {
@@ -368,7 +363,7 @@ namespace IntegrationAPI.Actions
             }            
 
             //Get the subscribed buckets
-            bucketKeys = new List<string>();
+            List<string> bucketKeys = new List<string>();
             foreach (string keyString in registryList)
             {
                 string[] tokenList = keyString.Split(new char[] { '_' });
@@ -380,8 +375,7 @@ namespace IntegrationAPI.Actions
 
         public string GetClientId()
         {
-            string clientId;
-            clientId = (string)registryKey.GetValue(REGISTRY_KEY_CLIENT_GUID, "");
+            string clientId = (string)registryKey.GetValue(REGISTRY_KEY_CLIENT_GUID, "");
             if (clientId == "")
             {
                 try

@@ -103,8 +103,7 @@ namespace IntegrationAPI.Model
 
         public override string ToString()
         {
-            string ret = JsonConvert.SerializeObject(this);
-            return ret;
+            return JsonConvert.SerializeObject(this);
         } //ToString
     } //class IntegrationFile
 } //namespace
