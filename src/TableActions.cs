@@ -68,8 +68,8 @@ namespace IntegrationAPI
             public String GenerateFilterOnPartitionAndRow(string PartitionKey, string RowKey)
             {
                 string filter = TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, PartitionKey);
-                string CreateWhereFilter = TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.Equal, RowKey);
-                return TableQuery.CombineFilters(filter, TableOperators.And, CreateWhereFilter);               
+                string rowKeyFilter = TableQuery.GenerateFilterCondition("RowKey", QueryComparisons.Equal, RowKey);
+                return TableQuery.CombineFilters(filter, TableOperators.And, rowKeyFilter);               
             }
 
             public IntegrationBucket CreateBucket(IntegrationBucket bucket)

@@ -308,9 +308,9 @@ namespace IntegrationAPI.API
         /// <returns></returns>
         public Model.FileInfo GetFileInfo(Guid fileId, Guid bucketId)
         {
-            // The fileId(the table entity PartitionKey value) for the file entity we retrieve from the server.
+            // The fileId(the table entity RowKey value) for the file entity we retrieve from the server.
             IntegrationFile file = new IntegrationFile(fileId);
-            // The bucketId(the table entity RowKey value) for the file entity we retrieve from the server.
+            // The bucketId(the table entity PartitionKey value) for the file entity we retrieve from the server.
             file.BucketID = bucketId;
             //Now that the FileEntity is loaded and has the proper BucketID, we can get the actual data part of the file
             //with another call to the table storage service.

@@ -239,16 +239,16 @@ namespace IntegrationAPI.API
         {
             Bucket bucket = new Bucket() { Id = Guid.Parse(bucketGuid) };
             List<File> fileBufferList = GetFiles(bucket);
-            List<string> fileGuids1 = new List<string>();
+            List<string> fileJsonList = new List<string>();
 
             foreach (File file in fileBufferList)
             {
                 IntegrationFileClient ifc = new IntegrationFileClient(file);
                 ifc.SetMyClientID(registryActions.GetClientId());
-                fileGuids1.Add(ifc.ToString());
+                fileJsonList.Add(ifc.ToString());
             }
 
-            return string.Join("`", fileGuids1.ToArray());
+            return string.Join("`", fileJsonList.ToArray());
         }
         internal string GetRegistryItemForBucketId(string bucketGuid, string[] bucketGuids)
         {
