@@ -39,7 +39,7 @@ namespace IntegrationAPI.Tests
         {
             IntegrationFile file = File();
             var client = new IntegrationFileClient(file);
-            Assert.Equal(file.ToString(), ((IntegrationFile)client).ToString().Replace("\"UploadedByMe\":false,", ""));
+            Assert.Equal(file.ToString(), client.ToString().Replace("\"UploadedByMe\":false,", ""));
             client.SetMyClientID("me");
             Assert.True(client.UploadedByMe);
             client.SetMyClientID("someone else");
